@@ -46,7 +46,7 @@ namespace GenerarCFDI_IF
                 {
                     try {
                         if (rutaArchivoEnvio != null && !rutaArchivoEnvio.Equals(""))
-                            doc.Save(rutaArchivoEnvio+"\\"+ Guid.NewGuid() + ".xml");
+                            doc.Save(Path.Combine(rutaArchivoEnvio, Guid.NewGuid() + ".xml"));
                     } catch (Exception ex) {
                         Console.WriteLine("Exception: " + ex.Message);
                     }

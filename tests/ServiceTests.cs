@@ -40,10 +40,14 @@ public class EnvioTests(PacStub pac) : IClassFixture<PacStub>
     [Fact]
     public void EnviaElLoteYDevuelveLaRespuestaSinEscapar()
     {
-        var respuesta = Service.generaCFDI33_IF(pac.Lote, pac.Pfx, "secreto", pac.Endpoint, Accion, null);
+        var envios = Directory.CreateTempSubdirectory().FullName;
+        var respuesta = Service.generaCFDI33_IF(pac.Lote, pac.Pfx, "secreto", pac.Endpoint, Accion, envios);
         Assert.Contains("<Comprobante Folio=\"1\" />", respuesta);
         Assert.Contains("<Comprobante Folio=\"2\" />", respuesta);
         Assert.Contains("CN=ERP de prueba", respuesta);
+        var copia = File.ReadAllText(Assert.Single(Directory.GetFiles(envios, "*.xml")));
+        Assert.Contains("<tem:GenerarCFDI>", copia);
+        Assert.Contains("<root><Comprobante Folio=\"1\"/><Comprobante Folio=\"2\"/></root>", copia);
     }
 
     [Fact]
