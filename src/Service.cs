@@ -26,7 +26,6 @@ namespace GenerarCFDI_IF
 
                 XmlDocument doc = new XmlDocument();
 
-                // Example 1 - Parameters for POST
                 string sTemplateRequest =
                   @"<?xml version=""1.0"" encoding=""utf-8""?>
                   <soapenv:Envelope xmlns:soapenv=""http://schemas.xmlsoap.org/soap/envelope/"" xmlns:tem=""http://tempuri.org/"">
